@@ -1,10 +1,8 @@
 using System;
 using System.IdentityModel.Tokens.Jwt;
 using System.IO;
-using System.Net;
 using System.Security.Claims;
 using System.Security.Cryptography;
-using System.Text;
 using System.Threading.Tasks;
 using Microsoft.IdentityModel.Tokens;
 using SYRINEX.Common;
@@ -48,25 +46,10 @@ public class LicensingTests : IDisposable
         Assert.StartsWith("Ungültige Lizenz:", reason);
     }
 
-    // A licence server of the test's own that answers one refresh with the given text.
+    // A licence server of the test's own that answers the refresh with the given text.
     static async Task<bool> RefreshAgainst(string answer)
     {
-        var listener = new HttpListener();
-        listener.Prefixes.Add("http://127.0.0.1:18092/");
-        listener.Start();
-        try
-        {
-            var served = Task.Run(() =>
-            {
-                var context = listener.GetContext();
-                var body = Encoding.UTF8.GetBytes(answer);
-                context.Response.OutputStream.Write(body, 0, body.Length);
-                context.Response.Close();
-            });
-            bool refreshed = await Licensing.TryRefreshLicenseAsync("http://127.0.0.1:18092", "TEST-KEY");
-            await served;
-            return refreshed;
-        }
-        finally { listener.Close(); }
+        using (new Recorder("http://127.0.0.1:18092/", answer))
+            return await Licensing.TryRefreshLicenseAsync("http://127.0.0.1:18092", "TEST-KEY");
     }
 }

@@ -1,10 +1,13 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
-// The tests share the fixed licence and config paths, so they run one after another.
+// The tests share the fixed licence, config and log paths, so they run one after another.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 static class StandIns
@@ -15,8 +18,11 @@ static class StandIns
 
     static readonly Lazy<string> licenseServer =
         new Lazy<string>(() => Start(LicenseServer.Program.Main, "http://127.0.0.1:18091/"));
+    static readonly Lazy<string> pbx =
+        new Lazy<string>(() => Start(YeastarPbx.Program.Main, "http://127.0.0.1:18093/"));
 
     public static string LicenseServerUrl => licenseServer.Value;
+    public static string PbxUrl => pbx.Value;
 
     public static void RemoveLicense()
     {
@@ -24,7 +30,7 @@ static class StandIns
     }
 
     // Runs a stand-in's Main on a background thread and returns its URL once it answers.
-    public static string Start(Action<string[]> main, string url)
+    static string Start(Action<string[]> main, string url)
     {
         new Thread(() => main(new[] { url })) { IsBackground = true }.Start();
         for (int attempt = 0; ; attempt++)
@@ -38,4 +44,33 @@ static class StandIns
             catch (WebException) when (attempt < 50) { Thread.Sleep(100); }
         }
     }
+}
+
+// A server of the test's own: answers every request with one text and records each request as
+// "METHOD path?query user-agent body".
+sealed class Recorder : IDisposable
+{
+    readonly HttpListener listener = new HttpListener();
+    public readonly List<string> Requests = new List<string>();
+
+    public Recorder(string url, string answer)
+    {
+        listener.Prefixes.Add(url);
+        listener.Start();
+        Task.Run(() =>
+        {
+            while (true)
+            {
+                var context = listener.GetContext();
+                var request = context.Request;
+                lock (Requests)
+                    Requests.Add($"{request.HttpMethod} {request.Url.PathAndQuery} {request.UserAgent} {new StreamReader(request.InputStream).ReadToEnd()}");
+                var body = Encoding.UTF8.GetBytes(answer);
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+            }
+        });
+    }
+
+    public void Dispose() => listener.Close();
 }

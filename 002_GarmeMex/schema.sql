@@ -1,0 +1,22 @@
+CREATE TABLE Kontakte (
+    ID BIGINT AUTO_INCREMENT PRIMARY KEY,
+    Firma VARCHAR(255) NULL,
+    Name VARCHAR(255) NULL,
+    Vorname VARCHAR(255) NULL,
+    Strasse VARCHAR(255) NULL,
+    PLZ VARCHAR(255) NULL,
+    Ort VARCHAR(255) NULL,
+    Telefon_Privat VARCHAR(255) NULL,
+    Telefon_Geschaeft VARCHAR(255) NULL,
+    Mobiltelefon1 VARCHAR(255) NULL,
+    Mobiltelefon2 VARCHAR(255) NULL,
+    EMail VARCHAR(255) NULL,
+    Extra1 VARCHAR(255) NULL,
+    Extra2 VARCHAR(255) NULL,
+    FromDatabase INT NULL,
+    IDNumber INT NULL,
+    YeastarID INT NULL,
+    ToSync INT NULL,
+    ApId VARCHAR(255) NULL,
+    Removed INT NULL
+);
