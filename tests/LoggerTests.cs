@@ -11,7 +11,7 @@ public class LoggerTests : GarmeMexTest
     public void LinesAreAppendedOnlyWhileLoggingIsEnabled(string loggingEnabled, bool logged)
     {
         File.WriteAllText(LogPath, "earlier line" + Environment.NewLine);
-        WriteConfig(StandIns.PbxUrl, loggingEnabled);
+        WriteConfig(loggingEnabled: loggingEnabled);
 
         Logger.WriteLine("Testeintrag");
 
@@ -23,7 +23,7 @@ public class LoggerTests : GarmeMexTest
     public void LogOverFiveMegabytesIsStartedAfresh()
     {
         File.WriteAllText(LogPath, new string('x', 5 * 1024 * 1024 + 1));
-        WriteConfig(StandIns.PbxUrl);
+        WriteConfig();
 
         Logger.WriteLine("Testeintrag");
 

@@ -21,9 +21,12 @@ public abstract class GarmeMexTest : IDisposable
         if (File.Exists(LogPath)) File.Delete(LogPath);
     }
 
-    protected static void WriteConfig(string pbxUrl, string loggingEnabled = "1") =>
-        File.WriteAllText(ConfigPath, File.ReadAllText("config.ini")
-            .Replace("http://127.0.0.1:8092", pbxUrl).Replace("LoggingEnabled=1", "LoggingEnabled=" + loggingEnabled));
+    // Without a PBX URL the shipped one stays; the Logger tests call no PBX.
+    protected static void WriteConfig(string pbxUrl = null, string loggingEnabled = "1")
+    {
+        string config = File.ReadAllText("config.ini").Replace("LoggingEnabled=1", "LoggingEnabled=" + loggingEnabled);
+        File.WriteAllText(ConfigPath, pbxUrl == null ? config : config.Replace("http://127.0.0.1:8092", pbxUrl));
+    }
 
     protected static string LogText()
     {
@@ -41,13 +44,16 @@ public abstract class GarmeMexTest : IDisposable
 
 public class ServiceTests : GarmeMexTest
 {
+    // A recording PBX of the test's own, for what the stand-in does not show.
+    const string RecorderUrl = "http://127.0.0.1:18094";
+
     [Fact]
     public void StartedServiceRefusesToSyncWithoutLicence()
     {
         StandIns.RemoveLicense();
-        using (var pbx = new Recorder("http://127.0.0.1:18094/", "{}"))
+        using (var pbx = new Recorder(RecorderUrl + "/", "{}"))
         {
-            WriteConfig("http://127.0.0.1:18094");
+            WriteConfig(RecorderUrl);
             Sql("DELETE FROM Kontakte");
             long row = Insert(null, 1, null);
             var service = new Service1(true);
@@ -91,14 +97,14 @@ public class ServiceTests : GarmeMexTest
     [Fact]
     public async Task ContactsReachThePbxAsMappedAndAFailedLoginEndsTheRun()
     {
-        WriteConfig("http://127.0.0.1:18094");
+        WriteConfig(RecorderUrl);
         Sql("DELETE FROM Kontakte");
         long created = Convert.ToInt64(Sql("INSERT INTO Kontakte (Firma, Vorname, Name, Mobiltelefon1, Extra1, ToSync) VALUES (@p0, @p1, @p2, @p3, @p4, 1); SELECT LAST_INSERT_ID()",
             "ACME", "Max", "Mustermann", "0170 1", "Zweitnummer"));
         Insert(5, 1, 1);
         Insert(6, 1, null);
 
-        using (var pbx = new Recorder("http://127.0.0.1:18094/", "{\"errcode\":0,\"errmsg\":\"SUCCESS\",\"access_token\":\"T\",\"id\":7}"))
+        using (var pbx = new Recorder(RecorderUrl + "/", "{\"errcode\":0,\"errmsg\":\"SUCCESS\",\"access_token\":\"T\",\"id\":7}"))
         {
             await new Service1(true).SyncContactsAsync();
             Assert.Equal(4, pbx.Requests.Count);
@@ -111,7 +117,7 @@ public class ServiceTests : GarmeMexTest
         Assert.Equal("7 0", State(created));
 
         Sql("UPDATE Kontakte SET ToSync = 1");
-        using (var pbx = new Recorder("http://127.0.0.1:18094/", "{\"errcode\":1,\"errmsg\":\"LOGIN FAILED\"}"))
+        using (var pbx = new Recorder(RecorderUrl + "/", "{\"errcode\":1,\"errmsg\":\"LOGIN FAILED\"}"))
         {
             await new Service1(true).SyncContactsAsync();
             Assert.Single(pbx.Requests);
