@@ -20,6 +20,16 @@ public class LoggerTests : GarmeMexTest
     }
 
     [Fact]
+    public void WithoutConfigLoggingKeepsItsDefault()
+    {
+        File.Delete(ConfigPath);
+
+        Logger.WriteLine("Testeintrag");
+
+        Assert.Contains(" - Testeintrag", LogText());
+    }
+
+    [Fact]
     public void LogOverFiveMegabytesIsStartedAfresh()
     {
         File.WriteAllText(LogPath, new string('x', 5 * 1024 * 1024 + 1));

@@ -12,7 +12,7 @@ using Xunit;
 public abstract class GarmeMexTest : IDisposable
 {
     protected static readonly string LogPath = Path.Combine(StandIns.DataFolder, "application.log");
-    static readonly string ConfigPath = Path.Combine(StandIns.DataFolder, "config.ini");
+    protected static readonly string ConfigPath = Path.Combine(StandIns.DataFolder, "config.ini");
     readonly string oldConfig = File.Exists(ConfigPath) ? File.ReadAllText(ConfigPath) : null;
 
     protected GarmeMexTest()

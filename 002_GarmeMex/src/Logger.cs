@@ -27,7 +27,16 @@ namespace GarmeMex
         public static string Get_INI(string Section, string Key, string DefaultValue)
         {
             FileIniDataParser parser = new FileIniDataParser();
-            IniData data = parser.ReadFile(configFilePath);
+            IniData data;
+            try
+            {
+                data = parser.ReadFile(configFilePath);
+            }
+            catch (Exception)
+            {
+                // An absent or unreadable config.ini gives the default, so logging never stops the caller.
+                return DefaultValue;
+            }
 
             var retVal = data[Section ?? ""][Key ?? ""] ?? DefaultValue;
             return retVal;
