@@ -1,14 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Net.Http;
-using System.Runtime.ConstrainedExecution;
-using System.ServiceProcess;
-using System.Timers;
-using static System.Net.Mime.MediaTypeNames;
-using Timer = System.Timers.Timer;
-using Newtonsoft.Json;
-using SYRINEX.Common;
-using GarmeMex;
 
 namespace GarmeMex
 {

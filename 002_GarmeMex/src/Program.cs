@@ -1,12 +1,4 @@
-using System.Net.Http;
-using System.Runtime.ConstrainedExecution;
 using System.ServiceProcess;
-using System.Timers;
-using Timer = System.Timers.Timer;
-using Newtonsoft.Json;
-using SYRINEX.Common;
-using GarmeMex;
-using System.Threading;
 
 namespace GarmeMex
 {
