@@ -38,8 +38,7 @@ namespace GarmeMex
                 return DefaultValue;
             }
 
-            var retVal = data[Section ?? ""][Key ?? ""] ?? DefaultValue;
-            return retVal;
+            return data[Section ?? ""][Key ?? ""] ?? DefaultValue;
         }
 
         public static void WriteLine(string message)
